@@ -634,6 +634,7 @@ namespace FileUnlock
             Log("===== 开始扫描 =====");
             Log("目标：" + path);
             if (!_chkDeep.Checked) Log("（已跳过深度句柄扫描）");
+            var deep = _chkDeep.Checked;
 
             // Captured on the UI thread. Every status update and result from the task is posted
             // back through it.
@@ -644,7 +645,7 @@ namespace FileUnlock
                 ScanResult result;
                 try
                 {
-                    result = Scanner.Scan(path, token, msg =>
+                    result = Scanner.Scan(path, deep, token, msg =>
                     {
                         // Progress messages only update the status bar. Convert.ToString turns a
                         // null message into an empty string.

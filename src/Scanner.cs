@@ -80,7 +80,7 @@ namespace FileUnlock
         /// Cancellation surfaces as OperationCanceledException thrown out of this method. Path and
         /// existence problems are reported through res.Error instead.
         /// </summary>
-        public static ScanResult Scan(string path, CancellationToken token, Action<string> progress)
+        public static ScanResult Scan(string path, bool deep, CancellationToken token, Action<string> progress)
         {
             var res = new ScanResult();
             res.IsAdmin = IsAdmin();
@@ -137,7 +137,7 @@ namespace FileUnlock
             ScanRestartManager(res, map, token);
             Progress(progress, "正在检查各程序的工作目录…");
             ScanCurrentDirectories(res, map, token);
-            if (res.Files.Count > 0 || res.IsFolder)
+            if (deep && (res.Files.Count > 0 || res.IsFolder))
             {
                 Progress(progress, "正在深度扫描系统句柄（可能需要几秒）…");
                 ScanHandles(res, map, token, progress);
