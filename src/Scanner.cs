@@ -62,7 +62,7 @@ namespace FileUnlock
             if (string.Equals(candidate, root, StringComparison.OrdinalIgnoreCase)) return true;
             if (candidate.Length <= root.Length) return false;
             if (!candidate.StartsWith(root, StringComparison.OrdinalIgnoreCase)) return false;
-            return candidate[root.Length] == '\\';
+            return candidate[root.Length] == '\\' || candidate[root.Length] == '/';
         }
 
         public static string StripDevicePrefix(string path)

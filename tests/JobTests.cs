@@ -96,11 +96,14 @@ namespace FileUnlock.Tests
         [Fact]
         public void ScanOfAFolderFindsAProcessWorkingInIt()
         {
-            var holder = Run("cd '" + _dir + "' && exec sleep 600");
+            string sub = Path.Combine(_dir, "sub");
+            Directory.CreateDirectory(sub);
+            var worker = Run("cd '" + sub + "' && exec sleep 600");
+            var holder = HoldFile();
             var res = Scanner.Scan(_dir, true, CancellationToken.None, null);
-            var h = Assert.Single(res.Holders);
-            Assert.Equal(holder, h.Pid);
-            Assert.Equal(new[] { "当前目录" }, h.Kinds);
+            Assert.Equal(2, res.Holders.Count);
+            Assert.Contains("当前目录", res.Holders.Find(h => h.Pid == worker).Kinds);
+            Assert.Contains("文件句柄", res.Holders.Find(h => h.Pid == holder).Kinds);
         }
 
         [Fact]

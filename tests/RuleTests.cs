@@ -24,6 +24,8 @@ namespace FileUnlock.Tests
             Assert.True(Scanner.IsSameOrUnder(@"C:\Foo", @"c:\foo"));
             Assert.True(Scanner.IsSameOrUnder(@"C:\foo\bar", @"C:\foo"));
             Assert.False(Scanner.IsSameOrUnder(@"C:\foobar", @"C:\foo"));
+            Assert.True(Scanner.IsSameOrUnder("/tmp/foo/bar", "/tmp/foo"));
+            Assert.False(Scanner.IsSameOrUnder("/tmp/foobar", "/tmp/foo"));
 
             Assert.Equal(@"\\srv\share\a", Scanner.StripDevicePrefix(@"\\?\UNC\srv\share\a"));
             Assert.Equal(@"C:\a", Scanner.StripDevicePrefix(@"\\?\C:\a"));
