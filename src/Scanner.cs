@@ -55,13 +55,14 @@ namespace FileUnlock
 
         /// <summary>
         /// Both paths are expected in NormalizePath form. The separator check keeps "C:\foobar"
-        /// from counting as under "C:\foo".
+        /// from counting as under "C:\foo"; a drive root such as "C:\" already ends with one.
         /// </summary>
         public static bool IsSameOrUnder(string candidate, string root)
         {
             if (string.Equals(candidate, root, StringComparison.OrdinalIgnoreCase)) return true;
             if (candidate.Length <= root.Length) return false;
             if (!candidate.StartsWith(root, StringComparison.OrdinalIgnoreCase)) return false;
+            if (root.EndsWith("\\") || root.EndsWith("/")) return true;
             return candidate[root.Length] == '\\' || candidate[root.Length] == '/';
         }
 
@@ -441,6 +442,7 @@ namespace FileUnlock
             IntPtr refProbe = Native.CreateFileW(res.Target, 0x00100080, 0x7, IntPtr.Zero, 3, 0x02000000 /*BACKUP_SEMANTICS*/, IntPtr.Zero);
             bool haveProbe = refProbe != IntPtr.Zero && refProbe != new IntPtr(-1);
             IntPtr handlesPtr = IntPtr.Zero;
+            var procCache = new Dictionary<int, IntPtr>();
             try
             {
                 int bufSize = 8 * 1024 * 1024;
@@ -504,7 +506,6 @@ namespace FileUnlock
 
                 // This count is used only to decide whether the summary note is added.
                 int fileHandles = freq.ContainsKey(fileTypeIdx) ? freq[fileTypeIdx] : 0;
-                var procCache = new Dictionary<int, IntPtr>();
                 long scanned = 0, lastReportedScanned = 0;
                 for (long i = 0; i < count; i++)
                 {
@@ -566,6 +567,8 @@ namespace FileUnlock
                 if (handlesPtr != IntPtr.Zero) Marshal.FreeHGlobal(handlesPtr);
                 if (haveRef) Native.CloseHandle(refNotepad);
                 if (haveProbe) Native.CloseHandle(refProbe);
+                foreach (var hp in procCache.Values)
+                    if (hp != IntPtr.Zero) Native.CloseHandle(hp);
             }
         }
 

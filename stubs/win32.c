@@ -196,11 +196,25 @@ struct peb_image {
     WCHAR cwd[PATH_MAX];
 };
 
-/* A process or token handle. */
+/* A process or token handle. It holds a descriptor of the process's /proc folder, so that an open
+   handle counts among this process's descriptors as it counts among a Windows process's handles. */
 struct object {
     int pid;
+    int fd;
     struct peb_image *image;
 };
+
+static struct object *new_object(int pid)
+{
+    char p[32];
+    snprintf(p, sizeof p, "/proc/%d", pid);
+    int fd = pid > 0 ? open(p, O_PATH | O_DIRECTORY | O_CLOEXEC) : -1;
+    if (fd < 0) return NULL;
+    struct object *o = calloc(1, sizeof *o);
+    o->pid = pid;
+    o->fd = fd;
+    return o;
+}
 
 static int handle_pid(void *h)
 {
@@ -219,15 +233,8 @@ uint32_t GetCurrentProcessId(void)
 
 void *OpenProcess(uint32_t desired_access, BOOL inherit, int pid)
 {
-    char p[32];
-    snprintf(p, sizeof p, "/proc/%d", pid);
-    if (pid <= 0 || access(p, F_OK) != 0) {
-        errno = ERROR_INVALID_PARAMETER;
-        return NULL;
-    }
-    struct object *o = calloc(1, sizeof *o);
-    o->pid = pid;
-    errno = 0;
+    struct object *o = new_object(pid);
+    errno = o ? 0 : ERROR_INVALID_PARAMETER;
     return o;
 }
 
@@ -240,6 +247,7 @@ BOOL CloseHandle(void *h)
         return ok;
     }
     if (h != INVALID_HANDLE_VALUE) {
+        close(((struct object *)h)->fd);
         free(((struct object *)h)->image);
         free(h);
     }
@@ -448,9 +456,7 @@ struct integrity_label {
 
 BOOL OpenProcessToken(void *process, uint32_t desired_access, void **token)
 {
-    struct object *o = calloc(1, sizeof *o);
-    o->pid = handle_pid(process);
-    *token = o;
+    *token = new_object(handle_pid(process));
     errno = 0;
     return 1;
 }

@@ -91,6 +91,11 @@ namespace FileUnlock.Tests
             Assert.Equal(new[] { "打开文件", "文件句柄" }, h.Kinds);
             Assert.Equal(1, h.HandleCount);
             Assert.True(h.Killable);
+
+            // Another scan leaves no process handle of its own open.
+            int open = Directory.GetFileSystemEntries("/proc/self/fd").Length;
+            Scanner.Scan(_file, true, CancellationToken.None, null);
+            Assert.Equal(open, Directory.GetFileSystemEntries("/proc/self/fd").Length);
         }
 
         [Fact]

@@ -26,6 +26,8 @@ namespace FileUnlock.Tests
             Assert.False(Scanner.IsSameOrUnder(@"C:\foobar", @"C:\foo"));
             Assert.True(Scanner.IsSameOrUnder("/tmp/foo/bar", "/tmp/foo"));
             Assert.False(Scanner.IsSameOrUnder("/tmp/foobar", "/tmp/foo"));
+            Assert.True(Scanner.IsSameOrUnder(@"C:\foo", @"C:\"));
+            Assert.True(Scanner.IsSameOrUnder("/tmp", "/"));
 
             Assert.Equal(@"\\srv\share\a", Scanner.StripDevicePrefix(@"\\?\UNC\srv\share\a"));
             Assert.Equal(@"C:\a", Scanner.StripDevicePrefix(@"\\?\C:\a"));
