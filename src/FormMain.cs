@@ -59,6 +59,11 @@ namespace FileUnlock
         /// </summary>
         private bool _verifyAfterScan;
         /// <summary>
+        /// Set by OnDragDrop when a drop stops a running scan, so that the dropped target is
+        /// scanned once that scan has stopped.
+        /// </summary>
+        private bool _scanAfterStop;
+        /// <summary>
         /// Last successful scan. It is null during a scan and after a failed one, and every action
         /// handler returns early on null.
         /// </summary>
@@ -539,7 +544,8 @@ namespace FileUnlock
                 var paths = e.Data.GetData(DataFormats.FileDrop) as string[];
                 if (paths == null || paths.Length == 0) return;
                 SetTarget(paths[0]);
-                StartScan();
+                if (_scanning) { _scanAfterStop = true; CancelScan(); }
+                else StartScan();
             }
             catch (Exception ex)
             {
@@ -597,10 +603,10 @@ namespace FileUnlock
 
         private void StartScan()
         {
-            // The empty-path check runs before the "already scanning" check. While a scan runs,
-            // the same button cancels instead of starting another.
+            // An empty path is refused only when no scan runs. While a scan runs, the same button
+            // cancels instead of starting another.
             var path = _txtPath.Text.Trim();
-            if (path.Length == 0)
+            if (path.Length == 0 && !_scanning)
             {
                 MessageBox.Show(this, "请先拖入或选择一个文件 / 文件夹。", "提示",
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -685,6 +691,7 @@ namespace FileUnlock
             _btnScan.Text = "扫描占用";
             SetStatus("已停止扫描");
             Log("扫描已取消。");
+            if (_scanAfterStop) { _scanAfterStop = false; StartScan(); }
         }
 
         private void OnScanDone(ScanResult result)
@@ -692,6 +699,8 @@ namespace FileUnlock
             _scanning = false;
             _btnScan.Text = "扫描占用";
             _cts = null;
+            // A scan that finished before the stop of a drop reached it gives way to the drop.
+            if (_scanAfterStop) { _scanAfterStop = false; StartScan(); return; }
 
             if (result.Error)
             {
@@ -1004,7 +1013,7 @@ namespace FileUnlock
 
         /// <summary>
         /// The new instance is elevated through the "runas" verb and gets the current path as one
-        /// quoted argument.
+        /// quoted argument, its trailing backslashes doubled so that they do not escape the quote.
         /// </summary>
         private void RelaunchAsAdmin()
         {
@@ -1023,7 +1032,7 @@ namespace FileUnlock
                 };
                 var target = _txtPath.Text.Trim();
                 if (target.Length > 0)
-                    psi.Arguments = "\"" + target + "\"";
+                    psi.Arguments = "\"" + System.Text.RegularExpressions.Regex.Replace(target, @"(\\+)$", "$1$1") + "\"";
                 // If the elevation prompt is declined, Start throws and this window stays open.
                 // Close runs only after a successful start.
                 System.Diagnostics.Process.Start(psi);

@@ -120,8 +120,8 @@ namespace FileUnlock
                         if (res.Files.Count >= 4000) { res.Notes.Add("文件数量超过 4000 个，只登记前 4000 个文件用于查询（文件夹本身仍会检查）"); break; }
                     }
                 }
-                catch (UnauthorizedAccessException) { res.Notes.Add("部分子文件夹没有访问权限，已跳过"); }
-                catch (IOException) { res.Notes.Add("部分子文件夹读取失败，已跳过"); }
+                catch (UnauthorizedAccessException) { res.Notes.Add("有子文件夹没有访问权限，列举文件在此中断，其后的文件未登记"); }
+                catch (IOException) { res.Notes.Add("有子文件夹读取失败，列举文件在此中断，其后的文件未登记"); }
                 res.Notes.Add("文件夹内共有 " + res.Files.Count + " 个文件参与检查");
             }
             else res.Files.Add(res.Target);
@@ -236,7 +236,8 @@ namespace FileUnlock
                 string nm = h.Name.ToLowerInvariant();
                 if (nm.EndsWith(".exe")) nm = nm.Substring(0, nm.Length - 4);
                 h.Critical = ProtectedNames.Contains(nm);
-                h.Killable = !h.Critical && !h.IsExplorer;
+                // A process whose info could not be read stays unkillable.
+                h.Killable = h.Killable && !h.Critical && !h.IsExplorer;
                 map[pid] = h;
             }
             return h;
@@ -278,14 +279,15 @@ namespace FileUnlock
         {
             var raw = new List<ExplorerWin>();
             // The shell query runs on its own STA thread. The wait is capped at 5 s so a hung
-            // shell cannot stall the scan.
+            // shell cannot stall the scan; a query that is late is not read, since it may still be
+            // adding to the list.
             var th = new Thread(() => { raw.AddRange(ShellWindows.Query()); });
             th.SetApartmentState(ApartmentState.STA);
             th.IsBackground = true;
             th.Start();
-            th.Join(5000);
+            var windows = th.Join(5000) ? raw : new List<ExplorerWin>();
             int explPid = 0;
-            foreach (var w in raw)
+            foreach (var w in windows)
             {
                 if (string.IsNullOrEmpty(w.Path)) continue;
                 string p;
@@ -382,7 +384,7 @@ namespace FileUnlock
                     // The first query reads the native PROCESS_BASIC_INFORMATION; PebBaseAddress
                     // follows the pointer-aligned ExitStatus field, hence the read at offset
                     // IntPtr.Size.
-                    if (Native.NtQueryInformationProcess(hp, 0, pbi, 48, out retLen) != 0) return null; // 48 = 64 位 PBI 大小
+                    if (Native.NtQueryInformationProcess(hp, 0, pbi, 6 * IntPtr.Size, out retLen) != 0) return null; // PBI 为 6 个指针宽：64 位 48 字节，32 位 24 字节
                     IntPtr peb = Marshal.ReadIntPtr(pbi, IntPtr.Size);
                     if (peb == IntPtr.Zero) return null;
                     var rd = new RemoteReader(hp);

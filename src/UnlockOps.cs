@@ -174,7 +174,8 @@ namespace FileUnlock
                 }
                 else check.Add(target);
             }
-            catch { }
+            // A listing that stops early leaves files unchecked, so the result can't say unlocked.
+            catch (Exception ex) { r.Unknown.Add(target + "（未能列出全部文件：" + ex.Message + "）"); }
 
             foreach (string p in check)
             {
