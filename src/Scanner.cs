@@ -435,13 +435,13 @@ namespace FileUnlock
         private static void ScanHandles(ScanResult res, Dictionary<int, Holder> map, CancellationToken token, Action<string> progress)
         {
             // 自己先打开两个参照句柄（系统 notepad.exe 与目标本身），用来在句柄表中识别 File 对象的类型编号。
-            IntPtr refNotepad = Native.CreateFileW(Path.Combine(Environment.SystemDirectory, "notepad.exe"), 0x00100080, 0x7, IntPtr.Zero, 3, 0, IntPtr.Zero);
+            IntPtr refNotepad = Native.CreateFileW(Path.Combine(Environment.SystemDirectory, "notepad.exe"), 0x00100080, Native.SHARE_ALL, IntPtr.Zero, Native.OPEN_EXISTING, 0, IntPtr.Zero);
             // CreateFileW reports failure as INVALID_HANDLE_VALUE (-1), not zero, so both values
             // mean no handle.
             bool haveRef = refNotepad != IntPtr.Zero && refNotepad != new IntPtr(-1);
             // Backup semantics are needed so that a directory target can be opened at all; this
             // handle only serves to identify the File type index.
-            IntPtr refProbe = Native.CreateFileW(res.Target, 0x00100080, 0x7, IntPtr.Zero, 3, 0x02000000 /*BACKUP_SEMANTICS*/, IntPtr.Zero);
+            IntPtr refProbe = Native.CreateFileW(res.Target, 0x00100080, Native.SHARE_ALL, IntPtr.Zero, Native.OPEN_EXISTING, 0x02000000 /*BACKUP_SEMANTICS*/, IntPtr.Zero);
             bool haveProbe = refProbe != IntPtr.Zero && refProbe != new IntPtr(-1);
             IntPtr handlesPtr = IntPtr.Zero;
             var procCache = new Dictionary<int, IntPtr>();
