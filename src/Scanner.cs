@@ -581,11 +581,11 @@ namespace FileUnlock
             if (r == 0) return null;
             // A return value not below the capacity is the required size, so one retry uses that
             // size plus room for the terminator.
-            if ((long)r >= sb.Capacity)
+            if (r >= sb.Capacity)
             {
                 sb = new StringBuilder((int)r + 2);
                 r = Native.GetFinalPathNameByHandle(handle, sb, (uint)sb.Capacity, 0);
-                if (r == 0 || (long)r >= (long)sb.Capacity) return null;
+                if (r == 0 || r >= sb.Capacity) return null;
             }
             return sb.ToString();
         }
