@@ -350,7 +350,7 @@ namespace FileUnlock
         /// </summary>
         private static Button NewButton(string text, int width)
         {
-            var b = new Button
+            return new Button
             {
                 Text = text,
                 Width = width,
@@ -364,7 +364,6 @@ namespace FileUnlock
                 UseVisualStyleBackColor = false,
                 Font = new Font("Microsoft YaHei UI", 9F)
             };
-            return b;
         }
 
         private static readonly Color Accent = Color.FromArgb(0, 120, 212);
@@ -820,8 +819,7 @@ namespace FileUnlock
             }
             sb.AppendLine();
             sb.AppendLine("注意：结束进程会导致该程序未保存的内容丢失。");
-            var expl = holders.Exists(h => h.IsExplorer);
-            if (expl)
+            if (holders.Exists(h => h.IsExplorer))
                 sb.AppendLine("其中资源管理器只关闭窗口，不会结束进程。");
             sb.AppendLine();
             sb.Append("确定继续吗？");
