@@ -113,7 +113,7 @@ namespace FileUnlock
                 {
                     foreach (var f in Directory.EnumerateFiles(res.Target, "*", SearchOption.AllDirectories))
                     {
-                        TokenCheck(token);
+                        ThrowIfCancelled(token);
                         res.Files.Add(f);
                         // The cap bounds Restart Manager batches and note text. At most 4000 files
                         // are listed, which is 8 batches of 500.
@@ -163,7 +163,7 @@ namespace FileUnlock
             sw.Stop();
             res.ElapsedMs = sw.ElapsedMilliseconds;
             // A cancel that arrives during the last steps still discards the result.
-            TokenCheck(token);
+            ThrowIfCancelled(token);
             return res;
         }
 
@@ -180,7 +180,7 @@ namespace FileUnlock
             return 5;
         }
 
-        private static void TokenCheck(CancellationToken token)
+        private static void ThrowIfCancelled(CancellationToken token)
         {
             if (token.IsCancellationRequested) throw new OperationCanceledException(token);
         }
@@ -319,7 +319,7 @@ namespace FileUnlock
             // RM 按批查询，每批最多 500 个文件
             for (int i = 0; i < res.Files.Count; i += 500)
             {
-                TokenCheck(token);
+                ThrowIfCancelled(token);
                 var batch = new List<string>();
                 int end = Math.Min(i + 500, res.Files.Count);
                 for (int j = i; j < end; j++) batch.Add(res.Files[j]);
@@ -351,7 +351,7 @@ namespace FileUnlock
             foreach (var p in procs)
             {
                 // Cancellation is checked every 32 processes.
-                if ((++idx & 31) == 0) TokenCheck(token);
+                if ((++idx & 31) == 0) ThrowIfCancelled(token);
                 int pid;
                 try { pid = p.Id; } catch { continue; }
                 // Our own process is skipped, since its working directory may be inside the
@@ -455,7 +455,7 @@ namespace FileUnlock
                 // the loop at once.
                 for (int attempt = 0; attempt < 8; attempt++)
                 {
-                    TokenCheck(token);
+                    ThrowIfCancelled(token);
                     handlesPtr = Marshal.AllocHGlobal(bufSize);
                     int st = Native.NtQuerySystemInformation(64 /*SystemExtendedHandleInformation*/, handlesPtr, bufSize, out retLen);
                     last = st;
@@ -484,7 +484,7 @@ namespace FileUnlock
                 for (long i = 0; i < count; i++)
                 {
                     // Cancellation is checked every 1024 entries during the counting pass.
-                    if ((i & 1023) == 0) TokenCheck(token);
+                    if ((i & 1023) == 0) ThrowIfCancelled(token);
                     var e = (Native.HANDLE_ENTRY)Marshal.PtrToStructure(new IntPtr(entriesBase + i * entrySize), typeof(Native.HANDLE_ENTRY));
                     if (!freq.ContainsKey(e.ObjectTypeIndex)) freq[e.ObjectTypeIndex] = 0;
                     freq[e.ObjectTypeIndex]++;
@@ -513,7 +513,7 @@ namespace FileUnlock
                 {
                     if ((i & 255) == 0)
                     {
-                        TokenCheck(token);
+                        ThrowIfCancelled(token);
                         // Cancellation is checked every 256 entries. Progress is reported at most
                         // once per 8192 entries.
                         if (progress != null && i - lastReportedScanned >= 8192)
